@@ -145,6 +145,7 @@ namespace ELREVEL
                         if (lOriginal[i2] == "10")
                         {
                             lOriginal[i2] = "00";
+                            hid.data.button[i2 + 1] = "00";
                             // The list index is zero-based and is sent unchanged as the reset
                             // command's group byte.
                             string sNumberOfZu = md.FormatInt2HexByte(i2);
@@ -455,10 +456,12 @@ namespace ELREVEL
                 		break;
                 	case "LED:抢答计时:3秒预备":
                 		sParam = vParam.Trim();
-                		// Only "1", "2" or "3" give a command; anything else leaves the original
-                		// text as data and writes it.
+                		// Only "1", "2" or "3" give a command, and the 3-2-1 display begins;
+                		// anything else sends nothing.
+                		data = string.Empty;
                 		if (sParam == "1" || sParam == "2" || sParam == "3")
                 		{
+                			hid.data.isDuring321 = true;
                 			if (sParam == "3")
                 			{
                 				data = @"05 73 "+hid.data.aa.s3sPrepare+" 63 FF 00 00 00";
@@ -474,6 +477,7 @@ namespace ELREVEL
                 		}
                 		break;
                 	case "LED:抢答计时:正常时间":
+                		hid.data.isDuring321 = false;
                 		sParam = vParam.Trim();
                 		iVal = md.atoi(sParam);
                 		// Over 99 the value is padded to three digits and prefixed with "0", e.g.
@@ -545,13 +549,14 @@ namespace ELREVEL
                 		else
                 		{
                 			data = @"05 52 " + md.FormatInt2HexByte(iVal);
+                			hid.data.button[iVal + 1] = "00";
                 		}
                 		break;
                 	case "复位":
-                		data = "05 52 41";
-                		break;
                 	case "全复位":
                 		data = "05 52 41";
+                		hid.resetZuAll();
+                		hid.data.isDuring321 = false;
                 		break;
                 	case "抢答允许":
                 		data = "05 45 41";
