@@ -29,6 +29,7 @@ namespace ELREVEL
             AutoConnect();
             hid.DeviceConnected += new HidSmallMonitor.DelegateStatusConnected(deviceConnected);
             hid.DeviceRemoved += new HidSmallMonitor.DelegateStatusRemoved(deviceRemove);
+            hid.DataReceived += new HidSmallMonitor.DelegateDataReceived(dataReceived);
         }
 
         private void deviceConnected(object o, System.EventArgs e)
@@ -51,6 +52,11 @@ namespace ELREVEL
         {
             if (eventDataReceived != null)
                 eventDataReceived(this, e);
+        }
+
+        public bool isOnline()
+        {
+            return hid.data.isHidConnected;
         }
 
         public void send(string data)
@@ -355,7 +361,6 @@ namespace ELREVEL
                 hid.CloseDevice();
                 hid.DeviceConnected -= new HidSmallMonitor.DelegateStatusConnected(deviceConnected);
                 hid.DeviceRemoved -= new HidSmallMonitor.DelegateStatusRemoved(deviceRemove);
-                // dataReceived is removed here but never added in the constructor.
                 hid.DataReceived -= new HidSmallMonitor.DelegateDataReceived(dataReceived); 
                 ReadWriteThread.DoWork -= new DoWorkEventHandler(ReadWriteThread_DoWork);
                 ReadWriteThread.CancelAsync();
