@@ -27,7 +27,6 @@ class Program
         using (var monitor = new HIDInterfaceSmallMonitor())
         {
             race.eventDataReceivedRED += (o, e) => Console.WriteLine("RED: group " + e.zuId + ", time " + e.time);
-            race.eventDataReceivedGREEN += (o, e) => Console.WriteLine("GREEN: group " + e.zuId + ", time " + e.time);
             while (!race.isOnline() || !bl.isOnline() || !monitor.isOnline()) Thread.Sleep(50);
 
             race.send("复位");
