@@ -303,15 +303,14 @@ namespace ELREVEL
 
 
         /// <summary>
-        /// Joins the integer part and hundredths through a double. 7 and 5 give "7.05", but 7 and
-        /// 50 give "7.5", because double.ToString drops trailing zeros. The text also follows the
-        /// current culture's decimal separator.
+        /// Joins the integer part and the two-digit hundredths: 7 and 5 give "7.05", 7 and 50 give
+        /// "7.50".
         /// </summary>
         private string intWithTail(int n, int t)
         {
             string ss = t.ToString();   // first two digital only
 
-            string s = (n + 0.01 * t).ToString();
+            string s = n + "." + t.ToString("D2");
             return s;
         }
 

@@ -109,7 +109,7 @@ namespace ELREVEL.Tests
                 string[] scores = bl.queryResultsScores();
                 Assert.Equal("7.05", scores[0]);
                 Assert.Equal("", scores[1]);
-                Assert.Equal("9.5", scores[25]);
+                Assert.Equal("9.50", scores[25]);
             }
         }
 
