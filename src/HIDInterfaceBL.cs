@@ -627,7 +627,7 @@ namespace ELREVEL
        }
 
         /// <summary>
-        /// Builds a digit-display command. Indexes outside 0..31 give an empty string. ops needs
+        /// Builds a digit-display command. Indexes outside 1..32 give an empty string. ops needs
         /// four items: mode, speed, colour and brightness. Unknown values fall back to the defaults
         /// in each switch.
         /// </summary>
@@ -637,7 +637,7 @@ namespace ELREVEL
             // Byte layout: bits 6-7 are the mode, bits 4-5 the speed, bit 3 the brightness and
             // bits 0-2 the colour. For example, 常亮, 中快, 蓝色, 高亮 gives 0x40+0x10+0x04+0x08 = 0x5C.
             int seg5_LED_op = 0;
-            if (index < 0 || index >= 32)
+            if (index <= 0 || index > 32)
             {
                 cmd = string.Empty;
             }

@@ -220,8 +220,8 @@ namespace ELREVEL
         {
             string data = "";
             int eq = 0;
-            // This check allows 0..31 while the byte sent is index - 1.
-            if (index < 0 || index >= 32)
+            // Groups are 1..32 here and sent zero-based.
+            if (index <= 0 || index > 32)
                 data = string.Empty;
             else
             {
