@@ -745,7 +745,8 @@ namespace ELREVEL
 
         /// <summary>
         /// Checks for cancellation once per cycle, so after CancelAsync the loop can run for up to
-        /// about 3.4 s more. Exceptions are swallowed so a failed open never ends the loop.
+        /// about 3.4 s more, and then closes the device. Exceptions are swallowed so a failed open
+        /// never ends the loop.
         /// </summary>
         private void ReadWriteThread_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
@@ -753,6 +754,7 @@ namespace ELREVEL
             {
                 if (ReadWriteThread.CancellationPending == true)      // 补充这两句障碍，连续问题解决，直接调用报错，后台是不是不是线程安全了？
                 {
+                    hid.CloseDevice();      // Dispose may have closed it just before this loop opened it again
                     e.Cancel = true;
                     return;
                 }

@@ -325,6 +325,7 @@ namespace ELREVEL
             {
                 if (ReadWriteThread.CancellationPending == true) // 用户中断了线程
                 {
+                    hid.CloseDevice();      // Dispose may have closed it just before this loop opened it again
                     e.Cancel = true;
                     return;
                 }
