@@ -31,7 +31,7 @@ namespace ELREVEL.Tests
         }
 
         [Fact]
-        public void B1_reopens_the_receiver_after_it_is_plugged_back()
+        public void reopens_the_receiver_after_it_is_plugged_back()
         {
             using (var bl = connect())
             {
@@ -43,7 +43,7 @@ namespace ELREVEL.Tests
         }
 
         [Fact]
-        public void B2_commands_become_8_byte_reports()
+        public void commands_become_8_byte_reports()
         {
             using (var bl = connect())
             {
@@ -65,7 +65,7 @@ namespace ELREVEL.Tests
         }
 
         [Fact]
-        public void B3_only_status_reports_reach_the_host()
+        public void only_status_reports_reach_the_host()
         {
             using (var bl = connect())
             {
@@ -79,7 +79,7 @@ namespace ELREVEL.Tests
         }
 
         [Fact]
-        public void B4_votes_come_back_as_letters()
+        public void votes_come_back_as_letters()
         {
             answer(n =>
             {
@@ -100,7 +100,7 @@ namespace ELREVEL.Tests
         }
 
         [Fact]
-        public void B5_scores_come_back_for_42_handsets()
+        public void scores_come_back_for_42_handsets()
         {
             answer(n => n == 1 ? new byte[] { 1, 7, 5, 0, 0 } : new byte[] { 2, 9, 50 });
             using (var bl = connect())
@@ -114,7 +114,7 @@ namespace ELREVEL.Tests
         }
 
         [Fact]
-        public void B6_dispose_closes_the_receiver()
+        public void dispose_closes_the_receiver()
         {
             var bl = connect();
             bl.Dispose();

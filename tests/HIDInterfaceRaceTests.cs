@@ -44,7 +44,7 @@ namespace ELREVEL.Tests
         }
 
         [Fact]
-        public void R1_reopens_the_receiver_after_it_is_plugged_back()
+        public void reopens_the_receiver_after_it_is_plugged_back()
         {
             using (var race = connect("qzrtvkpw300"))
             {
@@ -58,7 +58,7 @@ namespace ELREVEL.Tests
         }
 
         [Fact]
-        public void R2_presses_are_reported_once_in_arrival_order()
+        public void presses_are_reported_once_in_arrival_order()
         {
             using (var race = connect())
             {
@@ -76,7 +76,7 @@ namespace ELREVEL.Tests
         }
 
         [Fact]
-        public void R3_a_reset_starts_a_new_round()
+        public void a_reset_starts_a_new_round()
         {
             using (var race = connect())
             {
@@ -89,7 +89,7 @@ namespace ELREVEL.Tests
         }
 
         [Fact]
-        public void R4_SemiAuto321_resets_the_green_groups_on_a_red_report()
+        public void SemiAuto321_resets_the_green_groups_on_a_red_report()
         {
             using (var race = connect())
             {
@@ -103,7 +103,7 @@ namespace ELREVEL.Tests
         }
 
         [Fact]
-        public void R5_presses_during_the_321_display_get_the_preset_slot_times()
+        public void presses_during_the_321_display_get_the_preset_slot_times()
         {
             using (var race = connect("qzrtvkpw300"))
             {
@@ -120,7 +120,7 @@ namespace ELREVEL.Tests
         }
 
         [Fact]
-        public void R6_sim_runs_the_analysis_only_with_the_prefix()
+        public void sim_runs_the_analysis_only_with_the_prefix()
         {
             using (var race = connect())
             {
@@ -132,7 +132,7 @@ namespace ELREVEL.Tests
         }
 
         [Fact]
-        public void R7_the_screen_colours_are_chosen_then_applied()
+        public void the_screen_colours_are_chosen_then_applied()
         {
             using (var race = connect())
             {
@@ -148,7 +148,7 @@ namespace ELREVEL.Tests
         }
 
         [Fact]
-        public void R8_commands_become_reports_and_bad_ones_send_nothing()
+        public void commands_become_reports_and_bad_ones_send_nothing()
         {
             using (var race = connect())
             {
@@ -177,7 +177,7 @@ namespace ELREVEL.Tests
         }
 
         [Fact]
-        public void R9_a_remote_key_reaches_the_host()
+        public void a_remote_key_reaches_the_host()
         {
             using (var race = connect())
             {
@@ -194,7 +194,7 @@ namespace ELREVEL.Tests
         }
 
         [Fact]
-        public void R10_dispose_closes_the_receiver()
+        public void dispose_closes_the_receiver()
         {
             var race = connect();
             race.Dispose();

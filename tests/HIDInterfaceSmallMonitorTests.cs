@@ -20,7 +20,7 @@ namespace ELREVEL.Tests
         }
 
         [Fact]
-        public void M1_reopens_the_receiver_after_it_is_plugged_back()
+        public void reopens_the_receiver_after_it_is_plugged_back()
         {
             using (var monitor = connect())
             {
@@ -32,7 +32,7 @@ namespace ELREVEL.Tests
         }
 
         [Fact]
-        public void M2_commands_become_8_byte_reports()
+        public void commands_become_8_byte_reports()
         {
             using (var monitor = connect())
             {
@@ -56,7 +56,7 @@ namespace ELREVEL.Tests
         }
 
         [Fact]
-        public void M3_reports_from_the_display_reach_the_host()
+        public void reports_from_the_display_reach_the_host()
         {
             using (var monitor = connect())
             {
@@ -69,7 +69,7 @@ namespace ELREVEL.Tests
         }
 
         [Fact]
-        public void M4_dispose_closes_the_receiver()
+        public void dispose_closes_the_receiver()
         {
             var monitor = connect();
             monitor.Dispose();
