@@ -2,9 +2,7 @@
 /*                    抢答器HID层                      */
 /*******************************************************/
 using System;
-using System.Windows.Forms;
 using System.Collections.Generic;
-using ELREVEL;
 using System.ComponentModel;
 namespace ELREVEL
 {
