@@ -64,9 +64,6 @@ namespace ELREVEL
                             for (int k = 1; k <= 62; k++) hid.data.data[k - 1] = e.reportBuff[k];
                             for (int k = 0; k < 25; k++)
                             {
-                                string s1 = hid.data.data[k * 2].ToString();  // Integer part(0-99)
-                                string s2 = hid.data.data[k * 2 + 1].ToString(); // first two digital of Menory part(00-99)
-                                 int len = s2.Length;                           // sometimes 1 digital,should  be fill up "0" in front
                                 // A pair of 0 and 0 counts as "no score" and gives an empty
                                 // string, so a real score of 0.00 cannot be told apart from no
                                 // answer.
@@ -86,9 +83,6 @@ namespace ELREVEL
                             for (int k = 1; k <= 62; k++) hid.data.data[k - 1 + 62] = e.reportBuff[k];
                             for (int k = 0; k < 17; k++)
                             {
-                                string s1 = hid.data.data[k * 2 + 62].ToString();  // Integer part(0-99)
-                                string s2 = hid.data.data[k * 2 + 1 + 62].ToString(); // first two digital of Menory part(00-99)
-                                 int len = s2.Length;                           // sometimes 1 digital,should  be fill up "0" in front
                                 if (hid.data.data[k * 2 + 62] + hid.data.data[k * 2 + 1 + 62] == 0)
                                 {
                                     hid.data.dataS[k + 25] = "";
@@ -268,7 +262,6 @@ namespace ELREVEL
             // padded to 16 hex characters (8 bytes), e.g. "41 43 01" becomes "4143010000000000".
             if (md.isDigitalBegins(code))
             {
-                string ss = code;
                 code = code.Replace(" ", "").ToLower();
                 code = code.PadRight(16, '0');
                 write(code);
@@ -308,10 +301,7 @@ namespace ELREVEL
         /// </summary>
         private string intWithTail(int n, int t)
         {
-            string ss = t.ToString();   // first two digital only
-
-            string s = n + "." + t.ToString("D2");
-            return s;
+            return n + "." + t.ToString("D2");
         }
 
 
@@ -518,8 +508,8 @@ namespace ELREVEL
                         break;
                 }          
             }
-            return md.FormatInt2HexByte((int)byZu[0]) + " "+ md.FormatInt2HexByte((int)byZu[1]) + " "
-                + md.FormatInt2HexByte((int)byZu[2])+ " "+ md.FormatInt2HexByte((int)byZu[3]);
+            return md.FormatInt2HexByte(byZu[0]) + " "+ md.FormatInt2HexByte(byZu[1]) + " "
+                + md.FormatInt2HexByte(byZu[2])+ " "+ md.FormatInt2HexByte(byZu[3]);
         }
 
 
@@ -608,8 +598,7 @@ namespace ELREVEL
 
             for (int i = 0; i < 8; i++)
             {
-                int tmp = int.Parse(cmd.Substring(i * 2, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
-                buffer[i] = (byte)tmp;
+                buffer[i] = (byte)int.Parse(cmd.Substring(i * 2, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
             }
             write(buffer);
         }

@@ -155,8 +155,6 @@ namespace ELREVEL
                     // while a red report is present in this mode.
                     if (!(btReset < 128))  //判断复位报告
                     {
-                        int Counter = btReset - 128;
-                        string sCo1 = md.FormatInt2HexByte(Counter);
                         byte10 = "00";
                     }
                     btReset = 0;
@@ -166,7 +164,7 @@ namespace ELREVEL
             // The time field is hex with spaces removed and scaled by 30000/2743, e.g. 0x0AB7
             // (2743) becomes 30000.
             int iValue = Convert.ToUInt16(time.Replace(" ", ""), 16);
-            iValue = (int)(iValue * 30000 * 1.0000000 / 2743.000000);
+            iValue = (int)(iValue * 30000 / 2743.0);
             // With a preset preparation time during the countdown, a value past iPREPARE_TIME_MAX
             // - 1000 is replaced by the stamp for the next arrival slot, then every value is
             // shifted by the preset.
@@ -307,8 +305,7 @@ namespace ELREVEL
             {
                 allRedZu+=zob.zuId.ToString()+" ";
             }
-            string ms = allRedZu.Trim();
-            return ms;
+            return allRedZu.Trim();
         }
 
         public string getAllGreenZu()
@@ -319,8 +316,7 @@ namespace ELREVEL
             {
                 allGreenZu+=zob.zuId.ToString()+" ";
             }
-            string ms = allGreenZu.Trim();
-            return ms;
+            return allGreenZu.Trim();
         }
 
         public string getAllZuIdByOrder()
@@ -420,7 +416,7 @@ namespace ELREVEL
                 	case "LED:固定3秒红色":
                 		// The value is padded to two characters only, so three or more digits make
                 		// the command longer.
-                		sParam = vParam.Trim().ToString().PadLeft(2, '0');
+                		sParam = vParam.Trim().PadLeft(2, '0');
                 		data = @"05 73 49 00 "+sParam;
                 		break;
                 	case "LED:待机显示组号":

@@ -19,8 +19,6 @@ namespace ELREVEL
         private bool ContinueConnectFlag = false;
 
         //----------------------------监听线程,用于检测设备连接断开--------------
-        private int iPREPARE_TIME_MAX = -1;
-        private int[] iListTimeStamp = new int[32];
         private BackgroundWorker ReadWriteThread = new BackgroundWorker();
         public HIDInterfaceSmallMonitor()
         {
@@ -134,8 +132,7 @@ namespace ELREVEL
             byte[] byData = new byte[8];
             for (int j1 = 0; j1 < 8; j1++)
             {
-                int nCounter = int.Parse(sc1.Substring(j1 * 2, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
-                byData[j1] = (byte)nCounter;
+                byData[j1] = (byte)int.Parse(sc1.Substring(j1 * 2, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
 
             }
             this.write(byData);
