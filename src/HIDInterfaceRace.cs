@@ -261,8 +261,8 @@ namespace ELREVEL
         public void setMode(RaceMode mode)
         {
             hid.data.mode = mode;
-            hid.data.aa.updateMode(mode);
-            hid.data.aa.updateAllColorsWithCurrentMode();
+            hid.data.mainScreen.updateMode(mode);
+            hid.data.mainScreen.updateAllColorsWithCurrentMode();
         }
 
         //--------------------------------------------------
@@ -270,29 +270,29 @@ namespace ELREVEL
         {
             // find must return above zero, so a segment found at position 0 or not found is left
             // unchanged.
-            if (hid.data.aa.sMainScreenDefaultAA.find(seg)>0) 
-                hid.data.aa.set(seg, val);
+            if (hid.data.mainScreen.sMainScreenDefaultAA.find(seg)>0) 
+                hid.data.mainScreen.set(seg, val);
             
         }
         public void setScreenCompletedAndStandby()
         {
-            hid.data.aa.updateAllColorsWithCurrentMode();
-            send(hid.data.aa.sCmdStandBy);
+            hid.data.mainScreen.updateAllColorsWithCurrentMode();
+            send(hid.data.mainScreen.sCmdStandBy);
         }
 
         public void setScreenStandby()
         {
-            send(hid.data.aa.sCmdStandBy);
+            send(hid.data.mainScreen.sCmdStandBy);
         }
 
         public string getScreen(string seg)
         {
-            return hid.data.aa.sMainScreenDefaultAA.get(seg);
+            return hid.data.mainScreen.sMainScreenDefaultAA.get(seg);
         }
 
         public string getScreenAll()
         {
-            return hid.data.aa.sMainScreenDefaultAA.ToString();
+            return hid.data.mainScreen.sMainScreenDefaultAA.ToString();
         }
 
         public string getAllRedZu()
@@ -428,7 +428,7 @@ namespace ELREVEL
                 			data = string.Empty;
                 			break;
                 		}
-                		data = @"05 73 "+hid.data.aa.sMain+@" 1F "+md.FormatInt2HexByte(iVal);
+                		data = @"05 73 "+hid.data.mainScreen.sMain+@" 1F "+md.FormatInt2HexByte(iVal);
                 		break;
                 	case "LED:红色显示组号":
                 		iVal = md.atoi(vParam);
@@ -458,15 +458,15 @@ namespace ELREVEL
                 			hid.data.isDuring321 = true;
                 			if (sParam == "3")
                 			{
-                				data = @"05 73 "+hid.data.aa.s3sPrepare+" 63 FF 00 00 00";
+                				data = @"05 73 "+hid.data.mainScreen.s3sPrepare+" 63 FF 00 00 00";
                 			}
                 			if (sParam == "2")
                 			{
-                				data = @"05 73 "+hid.data.aa.s3sPrepare+@" 5F 2F 00 00 00";
+                				data = @"05 73 "+hid.data.mainScreen.s3sPrepare+@" 5F 2F 00 00 00";
                 			}
                 			if (sParam == "1")
                 			{
-                				data = @"05 73 "+hid.data.aa.s3sPrepare+@" 3F F1 00 00 00";
+                				data = @"05 73 "+hid.data.mainScreen.s3sPrepare+@" 3F F1 00 00 00";
                 			}
                 		}
                 		break;
@@ -479,16 +479,16 @@ namespace ELREVEL
                 		if (iVal > 99)
                 		{
                 			sParam = iVal.ToString().PadLeft(3, '0');
-                			data = @"05 73 "+hid.data.aa.s3sGo+@" 0" + sParam + @" 00 00 00";
+                			data = @"05 73 "+hid.data.mainScreen.s3sGo+@" 0" + sParam + @" 00 00 00";
                 		}
                 		else
                 		{
                 			sParam = iVal.ToString().PadLeft(2, '0');
-                			data = @"05 73 "+hid.data.aa.s3sGo+@" 00 " + sParam + @" 00 00 00";
+                			data = @"05 73 "+hid.data.mainScreen.s3sGo+@" 00 " + sParam + @" 00 00 00";
                 		}
                 		break;
                 	case "LED:待机":
-                		data = hid.data.aa.sCmdStandBy;
+                		data = hid.data.mainScreen.sCmdStandBy;
                 		break;
                 	case "LED:答题计时:>10秒":
                 		sParam = vParam.Trim();
@@ -496,12 +496,12 @@ namespace ELREVEL
                 		if (iVal > 99)
                 		{
                 			sParam = iVal.ToString().PadLeft(3, '0');
-                			data = @"05 73 "+hid.data.aa.s10Plus+@" 0" + sParam + @" 00 00 00";
+                			data = @"05 73 "+hid.data.mainScreen.s10Plus+@" 0" + sParam + @" 00 00 00";
                 		}
                 		else
                 		{
                 			sParam = iVal.ToString().PadLeft(2, '0');
-                			data = @"05 73 "+hid.data.aa.s10Plus+@" 00 " + sParam + @" 00 00 00";
+                			data = @"05 73 "+hid.data.mainScreen.s10Plus+@" 00 " + sParam + @" 00 00 00";
                 		}
                 		break;
                 	case "LED:答题计时:<10秒":
@@ -510,12 +510,12 @@ namespace ELREVEL
                 		if (iVal > 99)
                 		{
                 			sParam = iVal.ToString().PadLeft(3, '0');
-                			data = @"05 73 "+hid.data.aa.s10Minus+@" 0" + sParam + @" 00 00 00";
+                			data = @"05 73 "+hid.data.mainScreen.s10Minus+@" 0" + sParam + @" 00 00 00";
                 		}
                 		else
                 		{
                 			sParam = iVal.ToString().PadLeft(2, '0');
-                			data = @"05 73 "+hid.data.aa.s10Minus+@" 00 " + sParam + @" 00 00 00";
+                			data = @"05 73 "+hid.data.mainScreen.s10Minus+@" 00 " + sParam + @" 00 00 00";
                 		}
                 		break;
                 	case "LED:答题计时:<3秒":
@@ -524,12 +524,12 @@ namespace ELREVEL
                 		if (iVal > 99)
                 		{
                 			sParam = iVal.ToString().PadLeft(3, '0');
-                			data = @"05 73 "+hid.data.aa.s3Minus+@" 0" + sParam + @" 00 00 00";
+                			data = @"05 73 "+hid.data.mainScreen.s3Minus+@" 0" + sParam + @" 00 00 00";
                 		}
                 		else
                 		{
                 			sParam = iVal.ToString().PadLeft(2, '0');
-                			data = @"05 73 "+hid.data.aa.s3Minus+@" 00 " + sParam + @" 00 00 00";
+                			data = @"05 73 "+hid.data.mainScreen.s3Minus+@" 00 " + sParam + @" 00 00 00";
                 		}
                 		break;
                 	case "按钮复位":

@@ -36,7 +36,7 @@ namespace ELREVEL
         public string CmdFromBS = "";
         public string TimeFromBS = "";
         public RaceMode mode = RaceMode.Auto321;
-        public MainScreen aa = new MainScreen();
+        public MainScreen mainScreen = new MainScreen();
         public bool isDuring321;
         public List<ZuOnBoard> onBoard = new List<ZuOnBoard>();
         public string[] button = new string[33];   // 1..32: each group's last state
