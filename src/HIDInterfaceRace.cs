@@ -742,8 +742,8 @@ namespace ELREVEL
                         break;
                 }
             
-            string dd = md.FormatInt2HexByte(eq);
-            data = "05 53 " + dd;
+            string ss_op = md.FormatInt2HexByte(eq);
+            data = "05 53 " + ss_op;
             return data;
         }
 
@@ -845,9 +845,9 @@ namespace ELREVEL
                         break;
                 }
 
-                string FF = md.FormatInt2HexByte(index - 1);
-                string ff = md.FormatInt2HexByte(eq);
-                data = "05 4C " + FF + " " + ff;
+                string ss_num = md.FormatInt2HexByte(index - 1);
+                string ss_op = md.FormatInt2HexByte(eq);
+                data = "05 4C " + ss_num + " " + ss_op;
 
             }
             return data;

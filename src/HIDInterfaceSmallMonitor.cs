@@ -298,9 +298,9 @@ namespace ELREVEL
                         break;
                 }
 
-                string FF = md.FormatInt2HexByte(index - 1);
-                string ff = md.FormatInt2HexByte(eq);
-                data = "05 4C " + FF + " " + ff;
+                string ss_num = md.FormatInt2HexByte(index - 1);
+                string ss_op = md.FormatInt2HexByte(eq);
+                data = "05 4C " + ss_num + " " + ss_op;
 
             }
             return data;
